@@ -224,7 +224,7 @@ namespace SellaNix
 
             wizard.AddPage("Welcome", "Welcome to " + appName + " Setup",
                 "This is the installation program for " + appName + ".\r\n\r\nThe application will take you through the process of installing " + appName + " onto your computer. To continue click Next.",
-                null, null, false, null, -1);
+                null, (string)null, false, null, -1);
 
             CheckBox firewall = new CheckBox();
             firewall.Anchor = AnchorStyles.Left | AnchorStyles.Right;
@@ -232,8 +232,8 @@ namespace SellaNix
             firewall.Checked = true;
             if (sql)
             {
-                wizard.AddPage("SQL", "Microsoft SQL Server", appName + " uses Microsoft SQL Server for storing data. If not already installed, this setup program will download and install Microsoft SQL Server Express 2005, which is freely available from Microsoft and is suitable for installing on workstations. If it is already installed then no additional action will be taken. If you wish to install SQL Server Express manually, then do so prior to running this setup program.", null, null, false, null, -1);
-                wizard.AddPage("Firewall", "Firewall Settings", "Because " + appName + " is a browser-based application, the Windows Firewall may display a warning. The installer can add a rule to the FireWall allowing the application to run. ", firewall, null, true, true, -1);
+                wizard.AddPage("SQL", "Microsoft SQL Server", appName + " uses Microsoft SQL Server for storing data. If not already installed, this setup program will download and install Microsoft SQL Server Express 2005, which is freely available from Microsoft and is suitable for installing on workstations. If it is already installed then no additional action will be taken. If you wish to install SQL Server Express manually, then do so prior to running this setup program.", null, (string)null, false, null, -1);
+                wizard.AddPage("Firewall", "Firewall Settings", "Because " + appName + " is a browser-based application, the Windows Firewall may display a warning. The installer can add a rule to the FireWall allowing the application to run. ", firewall, (string)null, true, true, -1);
             }
 
             if (license != "")
@@ -251,13 +251,13 @@ namespace SellaNix
                 licenseBox.Text = license;
                 licenseBox.CreateControl();
                 wizard.Controls.Add(licenseBox);
-                wizard.AddPage("License", appName + " License", "Please read the license agreement below before installing this software.", licenseBox, null, false, null, -1);
+                wizard.AddPage("License", appName + " License", "Please read the license agreement below before installing this software.", licenseBox, (string)null, false, null, -1);
 
                 agree.Text = "Yes, I have read, fully understand and accept the license agreement";
                 Log("Creating license control");
                 agree.CreateControl();
                 wizard.Controls.Add(agree);
-                wizard.AddPage("License2", appName + " License", "Please confirm below that you have read, understood and fully accept the license agreement for the software you are about to install.", agree, null, false, null, -1);
+                wizard.AddPage("License2", appName + " License", "Please confirm below that you have read, understood and fully accept the license agreement for the software you are about to install.", agree, (string)null, false, null, -1);
             }
 
             Log("Creating path selector");
@@ -270,7 +270,7 @@ namespace SellaNix
             Log("Default path is " + defaultPath);
             pathBox.Text = defaultPath;
             pathBox.Visible = false;
-            wizard.AddPage("PathSelection", "Installation Folder", "Please confirm or modify the path to the folder where you would like the " + appName + " files to be installed.", pathBox, null, true, null, -1);
+            wizard.AddPage("PathSelection", "Installation Folder", "Please confirm or modify the path to the folder where you would like the " + appName + " files to be installed.", pathBox, (string)null, true, null, -1);
             wizard.ValidateWizard += wiz_ValidateWizard;
 
             string exeFile = null;

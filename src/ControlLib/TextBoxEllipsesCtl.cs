@@ -1,0 +1,43 @@
+namespace ControlLib
+{
+    using System;
+    using System.ComponentModel;
+    using System.Windows.Forms;
+
+    /// <summary>
+    /// A text box with a small "..." button beside it; the button raises EllipsesClicked with the
+    /// control itself as sender.
+    /// </summary>
+    public class TextBoxEllipsesCtl : UserControl
+    {
+        private TextBox textBox = new TextBox();
+        private Button ellipsesButton = new Button();
+
+        public event EventHandler EllipsesClicked;
+
+        public TextBoxEllipsesCtl()
+        {
+            ellipsesButton.Text = "...";
+            ellipsesButton.Width = 24;
+            ellipsesButton.Dock = DockStyle.Right;
+            ellipsesButton.Click += new EventHandler(ellipsesButton_Click);
+            textBox.Dock = DockStyle.Fill;
+            Controls.Add(textBox);
+            Controls.Add(ellipsesButton);
+            Height = textBox.Height;
+        }
+
+        [Browsable(true)]
+        public override string Text
+        {
+            get { return textBox.Text; }
+            set { textBox.Text = value; }
+        }
+
+        private void ellipsesButton_Click(object sender, EventArgs e)
+        {
+            if (EllipsesClicked != null)
+                EllipsesClicked(this, e);
+        }
+    }
+}
