@@ -17,6 +17,7 @@ namespace ControlLib
 
         public TextBoxEllipsesCtl()
         {
+            Height = ellipsesButton.Height;
             ellipsesButton.Text = "...";
             ellipsesButton.Width = 24;
             ellipsesButton.Dock = DockStyle.Right;
@@ -24,7 +25,6 @@ namespace ControlLib
             textBox.Dock = DockStyle.Fill;
             Controls.Add(textBox);
             Controls.Add(ellipsesButton);
-            Height = textBox.Height;
         }
 
         [Browsable(true)]

@@ -258,20 +258,20 @@ namespace SellaNix
                 agree.CreateControl();
                 wizard.Controls.Add(agree);
                 wizard.AddPage("License2", appName + " License", "Please confirm below that you have read, understood and fully accept the license agreement for the software you are about to install.", agree, (string)null, false, null, -1);
+                wizard.ValidateWizard += wiz_ValidateWizard;
             }
 
             Log("Creating path selector");
             TextBoxEllipsesCtl pathBox = new TextBoxEllipsesCtl();
             pathBox.EllipsesClicked += tb_EllipsesClicked;
             pathBox.Name = "Path";
+            pathBox.Visible = false;
             pathBox.CreateControl();
             wizard.Controls.Add(pathBox);
             string defaultPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), appName);
             Log("Default path is " + defaultPath);
             pathBox.Text = defaultPath;
-            pathBox.Visible = false;
             wizard.AddPage("PathSelection", "Installation Folder", "Please confirm or modify the path to the folder where you would like the " + appName + " files to be installed.", pathBox, (string)null, true, null, -1);
-            wizard.ValidateWizard += wiz_ValidateWizard;
 
             string exeFile = null;
             Log("Starting wizard for " + appName);
@@ -444,7 +444,7 @@ namespace SellaNix
                         {
                             for (int part = 0; part < parts.Length - 1; part++)
                             {
-                                folder = folder + "\\" + parts[part];
+                                folder = Path.Combine(folder, parts[part]);
                                 if (!Directory.Exists(folder))
                                     Directory.CreateDirectory(folder);
                             }
