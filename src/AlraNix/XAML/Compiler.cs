@@ -180,26 +180,20 @@ namespace AlraNix.XAML {
 
 		// GetFields - gets both fields and properties as an array
 		private ICollection GetFields(Type tp) {
-			string typeID = tp.ToString();
+			ArrayList all = new ArrayList();
+			FieldInfo f;
+			foreach (FieldInfo fi in tp.GetFields()) {
+				f = fi;
+				all.Add(new FieldOrPropertyInfo(f));
+			}
 
-			Hashtable cache = (Hashtable)typeCache[typeID];
-			if (cache == null) {
-				ArrayList all = new ArrayList();
-				FieldInfo f;
-				foreach (FieldInfo fi in tp.GetFields()) {
-					f = fi;
-					all.Add(new FieldOrPropertyInfo(f));
-				}
+			PropertyInfo p;
+			foreach (PropertyInfo pi in tp.GetProperties()) {
+				p = pi;
+				all.Add(new FieldOrPropertyInfo(p));
+			}
 
-				PropertyInfo p;
-				foreach (PropertyInfo pi in tp.GetProperties()) {
-					p = pi;
-					all.Add(new FieldOrPropertyInfo(p));
-				}
-
-				return (FieldOrPropertyInfo[])all.ToArray(typeof(FieldOrPropertyInfo));
-			} else
-				return cache.Values;
+			return (FieldOrPropertyInfo[])all.ToArray(typeof(FieldOrPropertyInfo));
 		}
 
 		// Resolve - a path in the current document view
@@ -212,6 +206,8 @@ namespace AlraNix.XAML {
 		private object Resolve(string path, object root, string appPath, bool reportErrors) {
 			if (CreatedItems.Contains(path)) {
 				return CreatedItems[path];
+			} else if (!reportErrors) {
+				return null;
 			} else {
 				// find out which ones were created and give alarm
 				// might be multiple modules to resolve first
@@ -341,7 +337,7 @@ namespace AlraNix.XAML {
 
 			if (tp.IsEnum) {
 				return Enum.Parse(tp, val.ToString(), true);
-			} else if (val is System.Guid) {
+			} else if (val is System.Guid && tp == typeof(string)) {
 				return val.ToString();
 			} else if (val is Color && tp == typeof(string)) {
 				TypeConverter tc = GetConverterFromCache(val.GetType());
@@ -1138,7 +1134,7 @@ namespace AlraNix.XAML {
 							if (nt != null) {
 								if (!nt.IsClose) {
 									// keep the automatically allocated ID from overwriting the table
-									if (!SaveHelper.IsReallyPrimitive(nt.Object.GetType())) AddToFieldsSet(fieldsSet, nt.ID.ToUpper());
+									if (!SaveHelper.IsReallyPrimitive(nt.Object.GetType())) AddToFieldsSet(fieldsSet, nt.LiteralID.ToUpper());
 
 									// is the tag itself a sub-addable that can take sub-objects
 									ISupportsChildAdd childAdd = tag.Object as ISupportsChildAdd;

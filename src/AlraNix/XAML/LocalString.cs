@@ -1,9 +1,12 @@
 using System;
+using System.ComponentModel;
+using System.Globalization;
 
 namespace AlraNix.XAML
 {
 
 	[Serializable]
+	[TypeConverter(typeof(LocalStringConverter))]
 	public class LocalString : Welvilor.Utilities.ICeliumLocalized
 	{
 		/// <summary>
@@ -97,6 +100,24 @@ namespace AlraNix.XAML
 				this.DialectCode = dialect;
 				this.Text = text;
 			}
+		}
+	}
+
+	/// <summary>
+	/// Reads a LocalString that was written as one string back as a LocalString with that Default.
+	/// </summary>
+	public class LocalStringConverter : TypeConverter
+	{
+		public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+		{
+			return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+		}
+
+		public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+		{
+			if (value is string)
+				return new LocalString((string)value);
+			return base.ConvertFrom(context, culture, value);
 		}
 	}
 }

@@ -799,7 +799,17 @@ namespace AlraNix.XAML
 			"Int32",
 			"DateTime",
 			"Decimal",
-			"Guid");
+			"Guid",
+			"Boolean",
+			"Byte",
+			"SByte",
+			"Char",
+			"Double",
+			"Single",
+			"Int64",
+			"UInt16",
+			"UInt32",
+			"UInt64");
 
 		#region StringLookup subclass
 		internal class StringLookup

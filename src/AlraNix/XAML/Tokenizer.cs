@@ -403,12 +403,10 @@ namespace AlraNix.XAML
 
 		public void MustBe(params string[] list)
 		{
-			if (!NextIs(list))
+			if (!NextAre(list))
 			{
 				throw new SyntaxException("Expected '" + string.Join(" ", list) + "' but found '" + Peek() + "'", CurrentLine, CurrentCharInLine);
 			}
-			// Skips as many tokens as the list holds, though NextIs only checked that the next
-			// token equals one of them.
 			Skip(list.Length);
 		}
 

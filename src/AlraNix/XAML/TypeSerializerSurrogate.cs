@@ -35,9 +35,8 @@ namespace AlraNix.XAML
 				if (this.TypeName == "DateTime") return typeof(DateTime);
 			}
 			
-			// Any other type is resolved by namespace-qualified name only, so a type outside the
-			// calling assembly and mscorlib comes back null and throws here.
-			tp = Type.GetType(this.Namespace + "." + this.TypeName);
+			// Any other type is resolved by its namespace-qualified name in the stored assembly.
+			tp = Type.GetType(this.Namespace + "." + this.TypeName + ", " + this.AssemblyName);
 			if (tp == null) throw new ApplicationException("Type not found while processing surrogate");
 			return tp;
 		}
