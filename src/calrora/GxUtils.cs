@@ -96,7 +96,7 @@ namespace calrora
         #region Image Utils
         /// <summary>
         /// Copies the image into a new bitmap of the same size, clipped to a rounded rectangle with
-        /// radius 20; radius, top, bottom and win do not affect the result. The caller owns the
+        /// the given radius; top, bottom and win do not affect the result. The caller owns the
         /// returned bitmap.
         /// </summary>
         public System.Drawing.Image AddCornersToImage(Control win, Image image, int radius, bool top, bool bottom)
@@ -106,7 +106,7 @@ namespace calrora
 
             Graphics gx = Graphics.FromImage(im);
             gx.FillRectangle(brush, 0, 0, image.Width, image.Height);
-            gx.SetClip(GetGraphicsPath(0, 0, image.Width, image.Height, 20));
+            gx.SetClip(GetGraphicsPath(0, 0, image.Width, image.Height, radius));
             gx.DrawImageUnscaledAndClipped(image, new Rectangle(0, 0, image.Width, image.Height));
 
             gx.Dispose();

@@ -432,12 +432,12 @@ SystemInformation.IconSize.Width : GxUtils.Instance.SmallIconSize.Height);
 				// An empty group or item returns null before anything is cached.
 				if (group == "" || item=="") return null;
 
-				// This shortcut checks only that the group and item match the last lookup.
+				// The last reference is returned only when it was made for the same group, item and size.
 				if (LastGroup!=null)
 					if (LastGroup.ID==group)
 					{
 						g=LastGroup;
-						if (LastItem.ID==item) return LastImageReference;
+						if (LastImageReference.Group==group && LastImageReference.Item==item && LastImageReference.Size==size) return LastImageReference;
 					}
 
 				if(g==null)

@@ -29,9 +29,7 @@ namespace Welvilor.Utilities
 			ArrayList retVal = new ArrayList();
 			foreach(PropertyLink link in Links)
 			{
-				// The second test already covers the first, so any source path beginning with
-				// objectName matches, including longer names like "ab" for "a".
-				if (link.SourcePath.StartsWith(objectName + ".") || link.SourcePath.StartsWith(objectName))
+				if (link.SourcePath.StartsWith(objectName + ".") || link.SourcePath == objectName)
 					retVal.Add(link);
 			}
 			return (PropertyLink[])retVal.ToArray(typeof(PropertyLink));
