@@ -1,7 +1,6 @@
 namespace ControlLib
 {
     using System;
-    using System.ComponentModel;
     using System.Windows.Forms;
 
     /// <summary>
@@ -27,7 +26,6 @@ namespace ControlLib
             Controls.Add(ellipsesButton);
         }
 
-        [Browsable(true)]
         public override string Text
         {
             get { return textBox.Text; }

@@ -265,6 +265,7 @@ namespace SellaNix
             TextBoxEllipsesCtl pathBox = new TextBoxEllipsesCtl();
             pathBox.EllipsesClicked += tb_EllipsesClicked;
             pathBox.Name = "Path";
+            // hidden before CreateControl, so that the wizard creates it inside itself on its page
             pathBox.Visible = false;
             pathBox.CreateControl();
             wizard.Controls.Add(pathBox);
