@@ -151,7 +151,7 @@ namespace Tests.Xaml
             Doc again = (Doc)Load(text);
             Assert.True(Compiler.Compare(doc, again));
         }
-    
+
         internal static string TempFile(string text)
         {
             string path = Path.Combine(Path.GetTempPath(), "xaml-" + Guid.NewGuid().ToString("N") + ".xml");
