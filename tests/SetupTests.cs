@@ -73,7 +73,7 @@ namespace Tests
                 Assert.Equal("ENDOFSTREAM", reader.ReadString());
             }
         }
-    
+
         // Reads the package as Start does, then installs it into folder with StartInstall, with HOME
         // pointed at home (Mono reads the desktop folder from XDG_DESKTOP_DIR before HOME).
         private static Program.Params Install(string package, string folder, string home)
