@@ -207,11 +207,8 @@ namespace Tests
             using (GraphicsPath path = GxUtils.Instance.GetGraphicsPath(10, 20, 100, 50, 20))
                 Assert.Equal(new RectangleF(10, 20, 100, 50), path.GetBounds());
 
-            using (Bitmap red = new Bitmap(40, 40))
+            using (Bitmap rounded = RoundedRedSquare(20))
             {
-                using (Graphics gx = Graphics.FromImage(red))
-                    gx.Clear(Color.Red);
-                Bitmap rounded = (Bitmap)GxUtils.Instance.AddCornersToImage(null, red, 20, true, true);
                 Assert.Equal(0, rounded.GetPixel(0, 0).A);
                 Assert.Equal(Color.Red.ToArgb(), rounded.GetPixel(20, 20).ToArgb());
             }
@@ -229,12 +226,17 @@ namespace Tests
         [Fact]
         public void AddCornersToImageUsesItsRadius()
         {
+            using (Bitmap rounded = RoundedRedSquare(4))
+                Assert.Equal(Color.Red.ToArgb(), rounded.GetPixel(2, 2).ToArgb());
+        }
+
+        private static Bitmap RoundedRedSquare(int radius)
+        {
             using (Bitmap red = new Bitmap(40, 40))
             {
                 using (Graphics gx = Graphics.FromImage(red))
                     gx.Clear(Color.Red);
-                Bitmap rounded = (Bitmap)GxUtils.Instance.AddCornersToImage(null, red, 4, true, true);
-                Assert.Equal(Color.Red.ToArgb(), rounded.GetPixel(2, 2).ToArgb());
+                return (Bitmap)GxUtils.Instance.AddCornersToImage(null, red, radius, true, true);
             }
         }
 
