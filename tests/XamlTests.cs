@@ -80,6 +80,46 @@ namespace Tests.Xaml
         }
     }
 
+    [Serializable]
+    public class Animal
+    {
+        public string Name;
+    }
+
+    [Serializable]
+    public class Park
+    {
+        public string Name;
+        public Animal[] Animals;
+        public Hashtable Pens;
+        public Animal Star;
+    }
+
+    public class Aisle
+    {
+        public string Name;
+        [ContainsType(typeof(Animal))] public ArrayList Only;
+    }
+
+    [Serializable]
+    public class Cage
+    {
+        public string Name;
+        public Type Species;
+    }
+
+    public class Turnstile : IXAMLItem
+    {
+        public string Name;
+        public int Lanes;
+        public int Calls;
+
+        public void FinishedSetup(IServiceProvider host)
+        {
+            Calls++;
+        }
+    }
+
     public class Derived : IXamlDerivable
     {
         public string Name;
@@ -141,6 +181,24 @@ namespace Tests.Xaml
             Assert.Same(doc.Main, doc.Items[0]);
             Assert.Equal("a", doc.Items[1].Name);
             Assert.Equal(2, ((Part)doc.Table["k"]).Size);
+        }
+
+        [Fact]
+        public void ReferencesInsideCollectionsLandInPlace()
+        {
+            Park park = (Park)Load(@"<Park Name=""w""><Animals><Animal Name=""Kim""/><Animal Name=""Lee""/><Reference Path=""w.Star""/></Animals><Star Name=""Pip""/></Park>");
+            Assert.Equal(new[] { "Kim", "Lee", "Pip" }, Array.ConvertAll(park.Animals, a => a.Name));
+            Assert.Same(park.Star, park.Animals[2]);
+
+            park = (Park)Load(@"<Park Name=""e""><Star Name=""Ivy""/><Pens><Reference _Key=""pond"" Path=""e.Star""/></Pens></Park>");
+            Assert.Same(park.Star, park.Pens["pond"]);
+
+            Animal shared = new Animal { Name = "Pip" };
+            park = new Park { Name = "s", Star = shared, Animals = new[] { new Animal { Name = "Kim" }, shared }, Pens = new Hashtable { { "pond", shared } } };
+            Park again = (Park)Load(Save(park));
+            Assert.Same(again.Star, again.Animals[1]);
+            Assert.Same(again.Star, again.Pens["pond"]);
+            Assert.True(Compiler.Compare(park, again));
         }
 
         [Fact]
@@ -212,6 +270,12 @@ namespace Tests.Xaml
         }
 
         [Fact]
+        public void FinishedSetupIsCalledOncePerObject()
+        {
+            Assert.Equal(1, ((Turnstile)Load(@"<Turnstile Name=""main"" Lanes=""2"" />")).Calls);
+        }
+
+        [Fact]
         public void TokenizerReadsQuotesEscapesAndCommentsAndSavesTokens()
         {
             Tokenizer tokens = new Tokenizer();
@@ -228,6 +292,15 @@ namespace Tests.Xaml
             Tokenizer loaded = new Tokenizer();
             loaded.Load(new MemoryStream(stream.ToArray()));
             Assert.Equal(Array.ConvertAll(tokens.Tokens, t => t.Item), Array.ConvertAll(loaded.Tokens, t => t.Item));
+        }
+
+        [Fact]
+        public void LinesAfterACommentAreCountedOnce()
+        {
+            Tokenizer tokens = new Tokenizer();
+            tokens.ProcessPoundComments = true;
+            tokens.Read("x # note\ny");
+            Assert.Equal(2, tokens.Tokens[tokens.Tokens.Length - 1].Line);
         }
 
         [Fact]
@@ -260,6 +333,15 @@ namespace Tests.Xaml
         }
 
         [Fact]
+        public void HashtableOfPrimitivesLoadsBack()
+        {
+            Park park = new Park { Name = "m", Pens = new Hashtable { { "am", "fish" }, { "pm", 3 } } };
+            Park again = (Park)Load(Save(park));
+            Assert.Equal("fish", again.Pens["am"]);
+            Assert.Equal(3, again.Pens["pm"]);
+        }
+
+        [Fact]
         public void TypeSurrogateKeepsTheAssembly()
         {
             Extras extras = new Extras();
@@ -274,6 +356,17 @@ namespace Tests.Xaml
         }
 
         [Fact]
+        public void TypeMembersLoadBack()
+        {
+            Cage cage = new Cage { Name = "c", Species = typeof(Color) };
+            Hashtable surrogates = new Hashtable();
+            surrogates[typeof(Type)] = typeof(TypeSerializerSurrogate);
+            StringWriter writer = new StringWriter();
+            Compiler.Save(cage, cage, "", "Cage", null, writer, surrogates);
+            Assert.Same(typeof(Color), ((Cage)Load(writer.ToString())).Species);
+        }
+
+        [Fact]
         public void MandatoryMembersMustBeGiven()
         {
             Required given = (Required)Load(@"<Required Name=""r"" Size=""1""><Main Name=""m"" /></Required>");
@@ -281,6 +374,14 @@ namespace Tests.Xaml
 
             Exception missing = Assert.Throws<ApplicationException>(() => Load(@"<Required Name=""r"" Size=""1"" />"));
             Assert.StartsWith("Mandatory field missing: Main", missing.Message);
+        }
+
+        [Fact]
+        public void ContainsTypeChecksEveryEntry()
+        {
+            Assert.Single(((Aisle)Load(@"<Aisle Name=""a""><Only><Animal Name=""x""/></Only></Aisle>")).Only);
+            Exception wrong = Assert.Throws<ApplicationException>(() => Load(@"<Aisle Name=""a""><Only><Animal Name=""x""/><Part Name=""k""/></Only></Aisle>"));
+            Assert.StartsWith("Entries in Only must be of type Tests.Xaml.Animal", wrong.Message);
         }
 
         [Fact]

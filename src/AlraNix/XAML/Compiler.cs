@@ -892,7 +892,7 @@ namespace AlraNix.XAML {
 							tag.Object = new ArrayList();
 						} else {
 							// create an object of type that's in the field
-							if (!fi.MemberType.IsInterface) {
+							if (!fi.MemberType.IsInterface && !fi.MemberType.IsAbstract) {
 								try {
 									ConstructorInfo ctorInfo = GetConstructor(fi.MemberType);
 									if (ctorInfo == null) throw new ApplicationException("The class '" + fi.MemberType.FullName + "' does not have a default constructor");
@@ -947,14 +947,13 @@ namespace AlraNix.XAML {
 						Tokens.MustBe(new string[] { PathKeyName, "=" });
 						string yurPath = Tokens.GetNextRemoveQuotes();
 
-						// try to get a field out of the parent to see if it exists
+						// try to get a field out of the parent to see if it exists; the collection
+						// being filled is parent, the member itself is only set at its close tag
 						fi = GetField(parentTag.Parent.Object.GetType(), parentTag.ID);
-						object zzt = fi.GetValue(parentTag.Parent.Object);
 						if (fi.MemberType.IsArray) {
-							ScheduleResolve(fi, parentTag.Parent.Object, yurPath, path, yurKey, true, zzt == null ? 0 : ((Array)zzt).Length);
+							ScheduleResolve(fi, parentTag.Parent.Object, yurPath, path, yurKey, true, ((ICollection)parent).Count);
 						} else {
-							if (zzt != null)
-								ScheduleResolve(fi, parent, yurPath, path, yurKey, true, ((ICollection)zzt).Count);
+							ScheduleResolve(fi, parent, yurPath, path, yurKey, true, ((ICollection)parent).Count);
 						}
 
 						Tokens.MustBe(CloseTags);
@@ -962,6 +961,11 @@ namespace AlraNix.XAML {
 					}
 
 					if (SaveHelper.IsReallyPrimitive(tag.Class)) {
+						if (Tokens.NextIs(KeyID)) {
+							Tokens.Skip();
+							Tokens.MustBe("=");
+							tag.Key = Tokens.GetNextRemoveQuotes();
+						}
 						Tokens.MustBe(new string[] { ValueKeyName, "=" });
 						item = Tokens.GetNextRemoveQuotes();
 						Type tck = Type.GetType(SystemPrefix + tag.Class);
@@ -1146,32 +1150,32 @@ namespace AlraNix.XAML {
 									if (tag.Object is ArrayList) {
 										ArrayList arr = (ArrayList)tag.Object;
 
+										if (!tag.ChildTags.Contains(nt.ID)) tag.ChildTags.Add(nt.ID, nt);
+										arr.Add(nt.Object);
+
 										// check the containing type
 										fi = GetField(parent.GetType(), item);
 										if (fi != null) VerifyTypes(item, path, tag, fi, arr);
-
-										if (!tag.ChildTags.Contains(nt.ID)) tag.ChildTags.Add(nt.ID, nt);
-										arr.Add(nt.Object);
 									} else if (tag.Object is Hashtable) {
 										if (nt.Key == null) throw new ApplicationException("Child element must have " + KeyID + " specified");
 
-										// check the containing type
 										Hashtable arr = (Hashtable)tag.Object;
-										fi = GetField(parent.GetType(), item);
-										if (fi != null) VerifyTypes(item, path, tag, fi, arr.Values);
-
 										tag.ChildTags[nt.ID] = nt;
 										arr[nt.Key] = nt.Object;
+
+										// check the containing type
+										fi = GetField(parent.GetType(), item);
+										if (fi != null) VerifyTypes(item, path, tag, fi, arr.Values);
 									} else if (tag.Object is System.Collections.Specialized.HybridDictionary) {
 										if (nt.Key == null) throw new ApplicationException("Child element must have " + KeyID + " specified");
 
-										// check the containing type
 										System.Collections.Specialized.HybridDictionary arr = (System.Collections.Specialized.HybridDictionary)tag.Object;
-										fi = GetField(parent.GetType(), item);
-										if (fi != null) VerifyTypes(item, path, tag, fi, arr.Values);
-
 										tag.ChildTags[nt.ID] = nt;
 										arr[nt.Key] = nt.Object;
+
+										// check the containing type
+										fi = GetField(parent.GetType(), item);
+										if (fi != null) VerifyTypes(item, path, tag, fi, arr.Values);
 									} else if (childAdd != null && !(tag.Object is IRawConfig)) {
 										if (!SaveHelper.IsReallyPrimitive(nt.Object.GetType()))
 											tag.ChildTags[nt.ID] = nt;
@@ -1435,7 +1439,10 @@ namespace AlraNix.XAML {
 		// NotifyObjects - when done, notify all created objects that they are set up
 		private void NotifyObjects(object root, Hashtable doneObjects) {
 			foreach (object obj in CreatedItemsInOrder) {
-				if (obj is IXAMLItem) ((IXAMLItem)obj).FinishedSetup(this);
+				if (obj is IXAMLItem && !doneObjects.Contains(obj)) {
+					doneObjects[obj] = obj;
+					((IXAMLItem)obj).FinishedSetup(this);
+				}
 			}
 		}
 

@@ -940,12 +940,11 @@ namespace AlraNix.XAML
 
 					if (c == '\n' && inComment)
 					{
-						// Ends the comment token at the newline; the line is counted here because
-						// the earlier newline check already ran.
+						// Ends the comment token at the newline; the earlier newline check has
+						// already counted the line.
 						AddToken(ref token, startpos, lineno, lnstartpos, buffer, ref bufCount);
 						startpos = pos;
 						inComment = false;
-						lineno++;
 						lnstartpos = pos;
 					}
 
