@@ -202,6 +202,22 @@ namespace Tests
         }
 
         [Fact]
+        public void SmallImageReferenceAsksForTheSmallImage()
+        {
+            ImageLookup lookup = MakeLookup();
+            Compiler compiler = new Compiler();
+            compiler.AddService(typeof(ImageLookup), lookup);
+            Compiler.InstantiateParams inst = new Compiler.InstantiateParams();
+            inst.originalText = @"<SmallImageReference Group=""Toolbar"" Item=""Zzz"" />";
+            inst.modules = new Module[] { typeof(ImageReference).Module };
+            inst.prefixes = new string[] { "calrora" };
+
+            ImageReference image = (ImageReference)compiler.Instantiate(inst).Object;
+            Assert.Same(lookup.GetImageListForSize(16), image.ImageList);
+            Assert.Equal(2, image.ImageIndex);
+        }
+
+        [Fact]
         public void GxUtilsRoundsAndFills()
         {
             using (GraphicsPath path = GxUtils.Instance.GetGraphicsPath(10, 20, 100, 50, 20))

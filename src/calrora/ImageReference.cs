@@ -117,7 +117,7 @@ namespace calrora
         {
             PicLookup = (ImageLookup)services.GetService(typeof(ImageLookup));
 
-            ImageReference info = PicLookup.FindImage(Group, Item, this is SmallImageReference);
+            ImageReference info = PicLookup.FindImage(Group, Item, !(this is SmallImageReference));
 
             if (info != null)
             {
