@@ -177,18 +177,23 @@ namespace Tests
             Assert.Equal("Standard:Help", lookup.FindImage("Standard", "Help", 16).ComID);
         }
 
+        // Loads an image reference through the compiler with the lookup as its service.
+        private static ImageReference LoadImageReference(ImageLookup lookup, string text)
+        {
+            Compiler compiler = new Compiler();
+            compiler.AddService(typeof(ImageLookup), lookup);
+            Compiler.InstantiateParams inst = new Compiler.InstantiateParams();
+            inst.originalText = text;
+            inst.modules = new Module[] { typeof(ImageReference).Module };
+            inst.prefixes = new string[] { "calrora" };
+            return (ImageReference)compiler.Instantiate(inst).Object;
+        }
+
         [Fact]
         public void ImageReferenceLoadedByTheCompilerFindsItsImage()
         {
             ImageLookup lookup = MakeLookup();
-            Compiler compiler = new Compiler();
-            compiler.AddService(typeof(ImageLookup), lookup);
-            Compiler.InstantiateParams inst = new Compiler.InstantiateParams();
-            inst.originalText = @"<ImageReference Group=""Standard"" Item=""Open"" />";
-            inst.modules = new Module[] { typeof(ImageReference).Module };
-            inst.prefixes = new string[] { "calrora" };
-
-            ImageReference image = (ImageReference)compiler.Instantiate(inst).Object;
+            ImageReference image = LoadImageReference(lookup, @"<ImageReference Group=""Standard"" Item=""Open"" />");
 
             Assert.Same(lookup, image.PicLookup);
             Assert.Equal(1, image.ImageIndex);
@@ -205,14 +210,7 @@ namespace Tests
         public void SmallImageReferenceAsksForTheSmallImage()
         {
             ImageLookup lookup = MakeLookup();
-            Compiler compiler = new Compiler();
-            compiler.AddService(typeof(ImageLookup), lookup);
-            Compiler.InstantiateParams inst = new Compiler.InstantiateParams();
-            inst.originalText = @"<SmallImageReference Group=""Toolbar"" Item=""Zzz"" />";
-            inst.modules = new Module[] { typeof(ImageReference).Module };
-            inst.prefixes = new string[] { "calrora" };
-
-            ImageReference image = (ImageReference)compiler.Instantiate(inst).Object;
+            ImageReference image = LoadImageReference(lookup, @"<SmallImageReference Group=""Toolbar"" Item=""Zzz"" />");
             Assert.Same(lookup.GetImageListForSize(16), image.ImageList);
             Assert.Equal(2, image.ImageIndex);
         }
