@@ -93,6 +93,7 @@ namespace Tests.Xaml
         public Animal[] Animals;
         public Hashtable Pens;
         public Animal Star;
+        public ArrayList Queue;
     }
 
     public class Aisle
@@ -189,6 +190,11 @@ namespace Tests.Xaml
             Park park = (Park)Load(@"<Park Name=""w""><Animals><Animal Name=""Kim""/><Animal Name=""Lee""/><Reference Path=""w.Star""/></Animals><Star Name=""Pip""/></Park>");
             Assert.Equal(new[] { "Kim", "Lee", "Pip" }, Array.ConvertAll(park.Animals, a => a.Name));
             Assert.Same(park.Star, park.Animals[2]);
+
+            park = (Park)Load(@"<Park Name=""z""><Star Name=""A""/><Queue><Animal Name=""B""/><Reference Path=""z.Star""/><Animal Name=""C""/><Reference Path=""z.Star""/></Queue><Animals><Reference Path=""z.Queue.C""/><Reference Path=""z.Queue.B""/><Reference Path=""z.Star""/></Animals></Park>");
+            Assert.Equal(new[] { "B", "A", "C", "A" }, Array.ConvertAll(park.Queue.ToArray(), a => ((Animal)a).Name));
+            Assert.Equal(new[] { "C", "B", "A" }, Array.ConvertAll(park.Animals, a => a.Name));
+            Assert.Same(park.Star, park.Queue[3]);
 
             park = (Park)Load(@"<Park Name=""e""><Star Name=""Ivy""/><Pens><Reference _Key=""pond"" Path=""e.Star""/></Pens></Park>");
             Assert.Same(park.Star, park.Pens["pond"]);

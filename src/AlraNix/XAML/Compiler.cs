@@ -488,6 +488,8 @@ namespace AlraNix.XAML {
 			fu.Path = reference;
 			fu.Location = currPath;
 			fu.AddToArray = addToArray;
+			// references scheduled before into the same collection are inserted ahead of this one
+			if (addToArray) foreach (FixUpItem f in FixUps) if (f.AddToArray && f.Instance == instance && f.Field == fi) arrayPosition++;
 			fu.ArrayPosition = arrayPosition;
 			fu.Key = key;
 			FixUps.Add(fu);
