@@ -937,37 +937,28 @@ namespace AlraNix.XAML {
 				if (!constructed) {
 					// set the tag's class to the name
 					tag.Class = item;
+					// a reference or a primitive entry may carry a key
+					if ((tag.Class == ReferenceKeyName || SaveHelper.IsReallyPrimitive(tag.Class)) && Tokens.NextIs(KeyID)) {
+						Tokens.Skip();
+						Tokens.MustBe("=");
+						tag.Key = Tokens.GetNextRemoveQuotes();
+					}
+
 					if (tag.Class == ReferenceKeyName) {
 						// reference, get ref
-						string yurKey = null;
-						if (Tokens.NextIs(KeyID)) {
-							Tokens.Skip();
-							Tokens.MustBe("=");
-							yurKey = Tokens.GetNextRemoveQuotes();
-						}
-
 						Tokens.MustBe(new string[] { PathKeyName, "=" });
 						string yurPath = Tokens.GetNextRemoveQuotes();
 
 						// try to get a field out of the parent to see if it exists; the collection
-						// being filled is parent, the member itself is only set at its close tag
+						// being filled is parent, an array member itself is only set at its close tag
 						fi = GetField(parentTag.Parent.Object.GetType(), parentTag.ID);
-						if (fi.MemberType.IsArray) {
-							ScheduleResolve(fi, parentTag.Parent.Object, yurPath, path, yurKey, true, ((ICollection)parent).Count);
-						} else {
-							ScheduleResolve(fi, parent, yurPath, path, yurKey, true, ((ICollection)parent).Count);
-						}
+						ScheduleResolve(fi, fi.MemberType.IsArray ? parentTag.Parent.Object : parent, yurPath, path, tag.Key, true, ((ICollection)parent).Count);
 
 						Tokens.MustBe(CloseTags);
 						return null;
 					}
 
 					if (SaveHelper.IsReallyPrimitive(tag.Class)) {
-						if (Tokens.NextIs(KeyID)) {
-							Tokens.Skip();
-							Tokens.MustBe("=");
-							tag.Key = Tokens.GetNextRemoveQuotes();
-						}
 						Tokens.MustBe(new string[] { ValueKeyName, "=" });
 						item = Tokens.GetNextRemoveQuotes();
 						Type tck = Type.GetType(SystemPrefix + tag.Class);
