@@ -121,13 +121,20 @@ namespace Tests.Xaml
         }
     }
 
-    public class Derived : IXamlDerivable
+    [Serializable]
+    public class Derived : Part, IXamlDerivable
     {
-        public string Name;
         public string From;
         public bool IsDerived { get { return From != null; } }
         public string DerivedFrom { get { return From; } }
         public FieldOverride[] FieldOverrides { get; set; }
+    }
+
+    [Serializable]
+    public class Badge
+    {
+        public int Size;
+        public string Name { get { return null; } }
     }
 
     public class XamlTests
@@ -214,6 +221,14 @@ namespace Tests.Xaml
             string text = Save(doc);
             Doc again = (Doc)Load(text);
             Assert.True(Compiler.Compare(doc, again));
+
+            Part part = new Part { Name = "a<b>'c", Size = 1 };
+            text = Save(part);
+            Assert.Contains("Name = \"a&lt;b&gt;&apos;c\"", text);
+            Assert.Equal(part.Name, ((Part)Load(text)).Name);
+
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(Save(new Derived { Name = "d", From = "base" }), "DerivedFrom"));
+            Assert.Contains("Size = \"2\"", Save(new Badge { Size = 2 }));
         }
 
         internal static string TempFile(string text)
@@ -249,6 +264,11 @@ namespace Tests.Xaml
             Assert.Equal("RADEOTOK", Encoding.ASCII.GetString(File.ReadAllBytes(path), 2, 8));
             Doc doc = (Doc)new Compiler().Instantiate(true, path, new Module[] { typeof(Doc).Module }, null, new string[] { "Tests.Xaml" }).Object;
             Assert.True(Compiler.Compare(Load(DocText), doc));
+
+            string padded = DocText.Replace("\n", "\n" + new string(' ', 80));
+            path = TempFile(padded);
+            Compiler.ConvertFileToBinary(path);
+            Assert.Equal(new Compiler().Compile(padded), File.ReadAllBytes(path));
         }
 
         [Fact]
@@ -257,6 +277,10 @@ namespace Tests.Xaml
             string part = TempFile(@"<Main Name=""m"" Size=""3"" />");
             Doc doc = (Doc)Load(@"<Doc Name=""root""><include href=""" + part + @""" /></Doc>");
             Assert.Equal(3, doc.Main.Size);
+
+            doc = (Doc)Load(@"<Doc Name=""root"" Link=""root.Items.a""><include href=""" + part + @""" /><Items><Part Name=""a"" Size=""1"" /></Items></Doc>");
+            Assert.Equal(3, doc.Main.Size);
+            Assert.Same(doc.Items[0], doc.Link);
         }
 
         [Fact]
@@ -273,6 +297,9 @@ namespace Tests.Xaml
 
             Derived derived = (Derived)Load(compiler, @"<Derived Name=""d"" From=""base"" />").Object;
             Assert.Equal(new object[] { derived }, announced.ToArray());
+
+            Derived second = (Derived)Load(compiler, @"<Derived Name=""e"" From=""base"" />").Object;
+            Assert.Equal(new object[] { derived, second }, announced.ToArray());
         }
 
         [Fact]
@@ -298,6 +325,11 @@ namespace Tests.Xaml
             Tokenizer loaded = new Tokenizer();
             loaded.Load(new MemoryStream(stream.ToArray()));
             Assert.Equal(Array.ConvertAll(tokens.Tokens, t => t.Item), Array.ConvertAll(loaded.Tokens, t => t.Item));
+
+            Assert.Throws<Tokenizer.SyntaxException>(() => loaded.SkipToNext("nowhere"));
+
+            tokens.Read("a = \"");
+            Assert.Equal(new[] { "a", "=", "\"" }, Array.ConvertAll(tokens.Tokens, t => t.Item));
         }
 
         [Fact]
@@ -359,6 +391,11 @@ namespace Tests.Xaml
             Compiler.Save(extras, extras, "", "Extras", null, writer, surrogates);
             Assert.Contains("AssemblyName = \"Tests\"", writer.ToString());
             Assert.Same(typeof(Part), ((Extras)Load(writer.ToString())).Kind);
+
+            extras.Kind = typeof(Compiler.Tag);
+            writer = new StringWriter();
+            Compiler.Save(extras, extras, "", "Extras", null, writer, surrogates);
+            Assert.Same(typeof(Compiler.Tag), ((Extras)Load(writer.ToString())).Kind);
         }
 
         [Fact]

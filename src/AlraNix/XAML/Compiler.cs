@@ -232,10 +232,10 @@ namespace AlraNix.XAML {
 		internal static TypeConverter GetConverterFromCache(Type tp) {
 			TypeConverter tc;
 			lock (converterCache) {
-				tc = (TypeConverter)converterCache[tp.Name];
+				tc = (TypeConverter)converterCache[tp];
 				if (tc == null) {
 					tc = TypeDescriptor.GetConverter(tp);
-					converterCache[tp.Name] = tc;
+					converterCache[tp] = tc;
 				}
 
 				return tc;
@@ -326,7 +326,7 @@ namespace AlraNix.XAML {
 							val = tc.ConvertFromString(val.ToString());
 
 					} else if (tp.IsEnum) {
-						val = Enum.Parse(tp, (string)val, false);
+						val = Enum.Parse(tp, (string)val, true);
 					} else {
 						// use a general converter
 						TypeConverter tc = GetConverterFromCache(tp);
@@ -816,8 +816,17 @@ namespace AlraNix.XAML {
 				loadPath = RemoveQuotes(loadPath);
 				Tag inst;
 				Tokenizer savedTokens = Tokens;
+				object savedRoot = Root;
+				ArrayList savedModules = Modules, savedPrefixes = Prefixes;
+				// the references still open are fixed up when the including document is finished
+				bool savedDelayedFixUp = DelayedFixUp;
+				DelayedFixUp = true;
 				inst = Instantiate(loadPath, (Module[])(Modules.ToArray(typeof(Module))), parent, (string[])Prefixes.ToArray(typeof(string)));
+				DelayedFixUp = savedDelayedFixUp;
 				Tokens = savedTokens;
+				Root = savedRoot;
+				Modules = savedModules;
+				Prefixes = savedPrefixes;
 				Tokens.MustBe("/");
 				Tokens.MustBe(">");
 
@@ -1267,7 +1276,7 @@ namespace AlraNix.XAML {
 			string s = sin.ReadToEnd();
 			sin.Close();
 			tok.Read(s);
-			FileStream st = File.OpenWrite(filename);
+			FileStream st = File.Create(filename);
 			tok.Save(st);
 			st.Close();
 		}
@@ -1288,7 +1297,7 @@ namespace AlraNix.XAML {
 			Tokens = SetUpNewTokenizer();
 			Tokens.Read(str);
 			Tokens.Save(m);
-			return m.GetBuffer();
+			return m.ToArray();
 		}
 
 		// Compile - given a tokenized file, stores in tokenized and compressed format
@@ -1297,7 +1306,7 @@ namespace AlraNix.XAML {
 			Tokens = SetUpNewTokenizer();
 			Tokens.Read(tokens);
 			Tokens.Save(m);
-			return m.GetBuffer();
+			return m.ToArray();
 		}
 
 		// Instantiate routines
@@ -1509,6 +1518,8 @@ namespace AlraNix.XAML {
 					if (ErrorBroadcaster != null) ErrorBroadcaster(this, ex);
 				}
 			}
+			// each derivation is announced once
+			DerivationFixUps = new ArrayList();
 		}
 
 		// Save - saves to an XML-formatted file.  Usually
@@ -1522,7 +1533,14 @@ namespace AlraNix.XAML {
 			StreamWriter writer = new StreamWriter(str);
 
 			// Save temporary file
-			Hashtable items = Save(objectGraph, referencesRoot, pathRoot, topLevelTag, nameSpace, writer, surrogates, ignores);
+			Hashtable items;
+			try {
+				items = Save(objectGraph, referencesRoot, pathRoot, topLevelTag, nameSpace, writer, surrogates, ignores);
+			} catch {
+				writer.Close();
+				File.Delete(str);
+				throw;
+			}
 
 			writer.Flush();
 			FileStream f = (FileStream)writer.BaseStream;

@@ -149,9 +149,8 @@ namespace AlraNix.XAML
 			string quote = "\"";
 			if (nspace != null)
 				builder.Append(nspace+":");
-			// PrepareData already escapes the XML characters, so this second XmlValue pass turns
-			// "&lt;" into "&amp;lt;" unless that sequence is kept by the "&amp;" rule.
-			builder.Append(name + " = " + quote + XmlValue(PrepareData(data)) + quote);
+			// PrepareData escapes the XML characters, once
+			builder.Append(name + " = " + quote + PrepareData(data) + quote);
 		}
 
 		public static string GetObjectName(object root, bool useTypeAsDefault, bool ignoreErrors)
@@ -181,9 +180,8 @@ namespace AlraNix.XAML
 				else if (!ignoreErrors)
 					throw new System.ApplicationException("Object " + root.GetType().Name + " does not support an ID or Name field");
 			}
-			// A name in surrounding quotes has its first and last characters removed, for example
-			// "\"abc\"" gives "abc".
-			if (oname != null && oname.StartsWith("\""))
+			// A name in surrounding quotes has them removed, for example "\"abc\"" gives "abc".
+			if (oname != null && oname.Length > 1 && oname.StartsWith("\"") && oname.EndsWith("\""))
 				oname = oname.Substring(1,oname.Length-2);
 
 			return oname;
@@ -579,7 +577,8 @@ namespace AlraNix.XAML
 										if (props2.Contains(fo.FieldName))
 											ok2[fo.FieldName] = props2[fo.FieldName];
 									}
-								// always serialize the parent, FieldOverrides, and ID						
+								// always serialize the parent, FieldOverrides, and ID, once: on the pass of the object's own type
+								if (objType == data.GetType())
 								foreach (System.Reflection.PropertyInfo property in typeof(IXamlDerivable).GetProperties())
 								{
 									object val = property.GetValue(data, new object[0]);
@@ -610,12 +609,12 @@ namespace AlraNix.XAML
 						string primary = "ID";
 						string primary2 = "Name";
 						
-						// Name is written even when it was filtered out, except after moving to a
-						// Control's base types, so a Control's Name is written once.
+						// Name is written even when it was filtered out, unless it is null, except after
+						// moving to a Control's base types, so a Control's Name is written once.
 						if (!props.Contains(primary) && !props.Contains(primary2) && !ignoreLabel && !itemClaim.Contains(primary2))
 						{
 							PropertyInfo info = objType.GetProperty(primary2);
-							if (info != null)
+							if (info != null && info.GetValue(data, new object[0]) != null)
 							{
 								OutputToXmlAttribute(nspace, primary2, Primitive(info.GetValue(data, new object[0])), builder);
 								itemClaim[primary2] = true;

@@ -240,7 +240,7 @@ namespace AlraNix.XAML
 			} while((s != next) && (position < Tokens.Length) && !EOF());
 			// Running off the end calls MustBe, which throws a SyntaxException naming the missing
 			// token.
-			if (position >= Tokens.Length)
+			if (s != next)
 				MustBe(next);
 		}
 
@@ -865,9 +865,10 @@ namespace AlraNix.XAML
 		public void Read(string str)
 		{
 			// Read environment
-			char[] buffer = new char[64000];
+			char[] buffer = new char[Math.Max(64000, str.Length + 1)];
 			int bufCount = 0;
 			originalText = str;
+			tokens = new ArrayList();
 
 			int pos = 0;
 			int lineno = 1;
@@ -968,7 +969,8 @@ namespace AlraNix.XAML
 						{
 							buffer[bufCount++] = c;
 							pos++;
-							c = str[pos];
+							if (pos < str.Length)
+								c = str[pos];
 							// Reads to the matching quote; escape sequences are decoded, and an
 							// unclosed literal runs to the end of the text.
 							while (c != cLitChar)

@@ -21,7 +21,8 @@ namespace AlraNix.XAML
 			this.tp = (Type)obj;
 			this.AssemblyName = tp.Assembly.GetName().Name;
 			this.Namespace = tp.Namespace;
-			this.TypeName = tp.Name;
+			// a nested type keeps its declaring types, as in "Outer+Inner"
+			this.TypeName = tp.Namespace == null ? tp.FullName : tp.FullName.Substring(tp.Namespace.Length + 1);
 		}
 		
 		public object DeserializeOriginalObject()
