@@ -147,6 +147,9 @@ namespace Tests
             ImageLookup lookup = MakeLookup();
             Assert.Equal(3, lookup.GetImageListForSize(16).Images.Count);
             Assert.Single(lookup.GetImageListForSize(32).Images);
+            using (Bitmap tiny = new Bitmap(16, 8))
+                Assert.True(lookup.AddImageList("tiny", tiny, 8));
+            Assert.Equal(2, lookup.GetImageListForSize(8).Images.Count);
 
             ImageReference open = lookup.FindImage("Standard", "Open", 16);
             Assert.Equal(1, open.ImageIndex);
@@ -204,6 +207,9 @@ namespace Tests
                 image.Draw(gx, 0, 0);
                 Assert.Equal(Color.Lime.ToArgb(), bitmap.GetPixel(8, 8).ToArgb());
             }
+            using (Icon icon = image.GetIcon())
+            using (Bitmap drawn = icon.ToBitmap())
+                Assert.Equal(Color.Lime.ToArgb(), drawn.GetPixel(8, 8).ToArgb());
         }
 
         [Fact]

@@ -426,6 +426,7 @@ namespace calrora
             gx.FillPath(gradBrush, path);
 
             gradBrush.Dispose();
+            path.Dispose();
 
             rect.Height -= 1;
             rect.Width -= 1;

@@ -32,8 +32,14 @@ namespace calrora
 		public ImageLookup(string filename, string searchPath)
 		{
 			Stream ImageSource=File.OpenRead(filename);
-			Load(ImageSource, searchPath);
-			ImageSource.Close();
+			try
+			{
+				Load(ImageSource, searchPath);
+			}
+			finally
+			{
+				ImageSource.Close();
+			}
 		}
 
 		public ImageLookup(Stream stream,  string searchPath)
@@ -174,7 +180,8 @@ return  GetImageListForSize(largeSmall ? SystemInformation.IconSize.Width : GxUt
 				// AddStrip cuts the row into size-wide images, so image indices run left to right
 				// and then row by row.
 				l.Images.AddStrip(bmp);
-				bmp.LockBits(new Rectangle(0,0,10,10), System.Drawing.Imaging.ImageLockMode.ReadWrite, bmp.PixelFormat);
+				// the lock is released again, so the list can read the row when it builds its images
+				bmp.UnlockBits(bmp.LockBits(new Rectangle(0,0,Math.Min(10,bmp.Width),Math.Min(10,bmp.Height)), System.Drawing.Imaging.ImageLockMode.ReadWrite, bmp.PixelFormat));
 				g.Dispose();
 			}
 
@@ -283,7 +290,9 @@ return  GetImageListForSize(largeSmall ? SystemInformation.IconSize.Width : GxUt
 			Matrix scale=new Matrix(.33f,0,0,.33f,0,0);
 			bmpGraphics.Transform=scale;				
 
-			bmpGraphics.DrawString(text, font, new SolidBrush(Color.FromArgb(150, shadowColor)), relRect, sf);
+			SolidBrush shadowBrush=new SolidBrush(Color.FromArgb(150, shadowColor));
+			bmpGraphics.DrawString(text, font, shadowBrush, relRect, sf);
+			shadowBrush.Dispose();
 			bmpGraphics.Dispose();
 			gx.InterpolationMode=InterpolationMode.HighQualityBicubic;
 			
@@ -314,6 +323,7 @@ return  GetImageListForSize(largeSmall ? SystemInformation.IconSize.Width : GxUt
 			Pen shadowPen=new Pen(shadowColor, 3);
 
 			bmpGraphics.DrawPath(shadowPen, path);
+			shadowPen.Dispose();
 
 			SolidBrush shadowBrush=new SolidBrush(shadowColor);
 

@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using AlraNix.XAML;
 
@@ -50,6 +51,9 @@ namespace calrora
         [NonSerialized] public ImageList ImageList = null;
         [NonSerialized] public int ImageIndex = -1;
 
+        [DllImport("user32.dll")]
+        internal static extern bool DestroyIcon(IntPtr hIcon);
+
         /// <summary>
         /// Defaults to the small icon width, which is 16.
         /// </summary>
@@ -82,8 +86,16 @@ namespace calrora
 
             if (PicLookup != null)
                 PicLookup.DrawWithAlphaTransparency(gx, 0, 0, Group, Item, Size, null);
+            gx.Dispose();
 
-            return Icon.FromHandle(image.GetHicon());
+            // the icon returned owns a copy, so the handle and the bitmap are released here
+            IntPtr handle = image.GetHicon();
+            Icon wrapper = Icon.FromHandle(handle);
+            Icon icon = (Icon)wrapper.Clone();
+            wrapper.Dispose();
+            DestroyIcon(handle);
+            image.Dispose();
+            return icon;
         }
 
         public void Draw(Graphics gx, int x, int y)
@@ -152,8 +164,16 @@ namespace calrora
 
             if (PicLookup != null)
                 PicLookup.DrawWithAlphaTransparency(gx, 0, 0, Group, Item, Size, null);
+            gx.Dispose();
 
-            return Icon.FromHandle(image.GetHicon());
+            // the icon returned owns a copy, so the handle and the bitmap are released here
+            IntPtr handle = image.GetHicon();
+            Icon wrapper = Icon.FromHandle(handle);
+            Icon icon = (Icon)wrapper.Clone();
+            wrapper.Dispose();
+            DestroyIcon(handle);
+            image.Dispose();
+            return icon;
         }
     }
 

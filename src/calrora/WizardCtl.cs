@@ -436,7 +436,7 @@ namespace calrora {
 				if (last != null) last.Height = sy - last.Y;
 				sy = rect.Y + (int) (step * per);
 				// Once the last pair has been read, its band is extended to source.Height.
-				if (i==rectSteps.Length-1) sy = source.Height;
+				if (i==rectSteps.Length) sy = source.Height;
 				lasty = sy;
 				last = rect;
 			}
@@ -483,6 +483,7 @@ namespace calrora {
 				// drawn.
 				target.Height =(int) (target.Height * 1.2);
 				gx.DrawImage(bmp, target, 0, 0, w, h, GraphicsUnit.Pixel, imgatt);
+				imgatt.Dispose();
 				bmp.Dispose();
 			}
 			catch (Exception ex)
@@ -650,12 +651,14 @@ namespace calrora {
 			if (justLayout)
 			{
 				SizeF stringSize = gx.MeasureString(page.Message, this.Font, rect.Width, sf);
+				sf.Dispose();
 				return (int) stringSize.Height;
 			}
 			else 
 			{
 				gx.DrawString(page.Message, this.Font, 
 					System.Drawing.SystemBrushes.ControlText, rect, sf);
+				sf.Dispose();
 				return 0;
 			}
 
