@@ -76,7 +76,7 @@ namespace Tests
 
         // Reads the package as Start does, then installs it into folder with StartInstall, with HOME
         // pointed at home (Mono reads the desktop folder from XDG_DESKTOP_DIR before HOME).
-        private static Program.Params Install(string package, string folder, string home)
+        private static Program.Params Install(string package, string folder, string home, bool fails = false)
         {
             Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
@@ -94,7 +94,7 @@ namespace Tests
             using (prams.reader)
                 Assert.Empty(Ui.AnswerMessageBoxes(true, () => new Program().StartInstall(prams)));
             Assert.True(prams.State.WaitOne(0));
-            Assert.False(prams.Error, prams.ErrorMessage);
+            Assert.True(prams.Error == fails, prams.ErrorMessage);
             return prams;
         }
 
@@ -144,6 +144,10 @@ namespace Tests
             Assert.Null(prams.exeFile);
             Assert.Empty(Directory.GetFiles(folder, "*.lnk"));
             Assert.Empty(Directory.GetFiles(Path.Combine(home, "Desktop"), "*.lnk"));
+
+            folder = MakeFolder("sub/data.txt/keep.txt");
+            prams = Install(package, folder, home, true);
+            Assert.Contains("Unable to write to the file: " + Path.Combine(folder, "sub", "data.txt"), prams.ErrorMessage);
         }
 
         private static bool ValidatePage(Program program, WizardCtl wizard, string name, Control control)

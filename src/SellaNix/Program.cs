@@ -481,6 +481,7 @@ namespace SellaNix
                     catch (Exception ex)
                     {
                         Log("Error copying files: " + ex.ToString());
+                        throw;
                     }
                 }
 
@@ -557,13 +558,16 @@ namespace SellaNix
         private string DownloadSqlServer(Params prams)
         {
             string tempFile = null;
+            FileStream output = null;
+            WebResponse response = null;
             try
             {
                 Log("Getting temp filename");
                 tempFile = Path.GetTempFileName();
+                File.Delete(tempFile);
                 tempFile = Path.ChangeExtension(tempFile, ".exe");
                 Log("Temp file is " + tempFile + ". Creating file.");
-                FileStream output = File.Create(tempFile);
+                output = File.Create(tempFile);
                 Log("Connecting to downloads.example/SQLEXPR.EXE");
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www.downloads.example/SQLEXPR.EXE");
                 request.Timeout = 300000;
@@ -571,14 +575,21 @@ namespace SellaNix
                 request.Proxy = null;
                 request.UseDefaultCredentials = true;
                 Log("Getting response stream");
-                WebResponse response = request.GetResponse();
+                response = request.GetResponse();
                 Log("Copying stream");
                 CopyStream(response.GetResponseStream(), output, prams, "Downloading SQL Server Express... (this may take a few minutes)", 56105688L);
                 Log("Closing stream");
                 output.Close();
+                response.Close();
             }
             catch (Exception ex)
             {
+                if (output != null)
+                    output.Close();
+                if (response != null)
+                    response.Close();
+                if (tempFile != null)
+                    File.Delete(tempFile);
                 throw new ApplicationException("Unable to download SQL Server Express: " + ex.Message + ". Please install Microsoft SQL Server Express manually and try the setup program again.");
             }
             return tempFile;
