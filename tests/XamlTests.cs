@@ -206,6 +206,9 @@ namespace Tests.Xaml
             park = (Park)Load(@"<Park Name=""e""><Star Name=""Ivy""/><Pens><Reference _Key=""pond"" Path=""e.Star""/></Pens></Park>");
             Assert.Same(park.Star, park.Pens["pond"]);
 
+            Doc doc = (Doc)Load(@"<Doc Name=""root""><Table><Derived _Key=""k"" Name=""d"" /></Table><Items><Part Name=""a"" /><Reference Path=""root.Table.k"" /></Items></Doc>");
+            Assert.Same(doc.Table["k"], doc.Items[1]);
+
             Animal shared = new Animal { Name = "Pip" };
             park = new Park { Name = "s", Star = shared, Animals = new[] { new Animal { Name = "Kim" }, shared }, Pens = new Hashtable { { "pond", shared } } };
             Park again = (Park)Load(Save(park));

@@ -515,7 +515,7 @@ namespace AlraNix.XAML {
 							object ss = fu.Field.GetValue(fu.Instance);
 							ArrayList all = new ArrayList(ss as ICollection);
 							all.Insert(fu.ArrayPosition, item);
-							Array arr = all.ToArray(item.GetType());
+							Array arr = all.ToArray(fu.Field.MemberType.GetElementType());
 							fu.Field.SetValue(fu.Instance, arr);
 						} else if (fu.Instance is ArrayList)
 							((ArrayList)fu.Instance).Insert(fu.ArrayPosition, item);
