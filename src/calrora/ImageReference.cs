@@ -52,7 +52,21 @@ namespace calrora
         [NonSerialized] public int ImageIndex = -1;
 
         [DllImport("user32.dll")]
-        internal static extern bool DestroyIcon(IntPtr hIcon);
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
+        /// <summary>
+        /// Returns an icon that owns a copy of image; the image and its icon handle are released.
+        /// </summary>
+        protected static Icon CopyToIcon(Bitmap image)
+        {
+            IntPtr handle = image.GetHicon();
+            Icon wrapper = Icon.FromHandle(handle);
+            Icon icon = (Icon)wrapper.Clone();
+            wrapper.Dispose();
+            DestroyIcon(handle);
+            image.Dispose();
+            return icon;
+        }
 
         /// <summary>
         /// Defaults to the small icon width, which is 16.
@@ -88,14 +102,7 @@ namespace calrora
                 PicLookup.DrawWithAlphaTransparency(gx, 0, 0, Group, Item, Size, null);
             gx.Dispose();
 
-            // the icon returned owns a copy, so the handle and the bitmap are released here
-            IntPtr handle = image.GetHicon();
-            Icon wrapper = Icon.FromHandle(handle);
-            Icon icon = (Icon)wrapper.Clone();
-            wrapper.Dispose();
-            DestroyIcon(handle);
-            image.Dispose();
-            return icon;
+            return CopyToIcon(image);
         }
 
         public void Draw(Graphics gx, int x, int y)
@@ -166,14 +173,7 @@ namespace calrora
                 PicLookup.DrawWithAlphaTransparency(gx, 0, 0, Group, Item, Size, null);
             gx.Dispose();
 
-            // the icon returned owns a copy, so the handle and the bitmap are released here
-            IntPtr handle = image.GetHicon();
-            Icon wrapper = Icon.FromHandle(handle);
-            Icon icon = (Icon)wrapper.Clone();
-            wrapper.Dispose();
-            DestroyIcon(handle);
-            image.Dispose();
-            return icon;
+            return CopyToIcon(image);
         }
     }
 

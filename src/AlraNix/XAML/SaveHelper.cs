@@ -614,9 +614,10 @@ namespace AlraNix.XAML
 						if (!props.Contains(primary) && !props.Contains(primary2) && !ignoreLabel && !itemClaim.Contains(primary2))
 						{
 							PropertyInfo info = objType.GetProperty(primary2);
-							if (info != null && info.GetValue(data, new object[0]) != null)
+							object nameValue = (info == null) ? null : info.GetValue(data, new object[0]);
+							if (nameValue != null)
 							{
-								OutputToXmlAttribute(nspace, primary2, Primitive(info.GetValue(data, new object[0])), builder);
+								OutputToXmlAttribute(nspace, primary2, Primitive(nameValue), builder);
 								itemClaim[primary2] = true;
 							}
 						}
