@@ -81,7 +81,7 @@ namespace AlraNix.XAML {
 		private int Count = 0;													// counter for object instantiation
 		public bool DelayedFixUp = false;
 
-		public string IDField = "ID";											// field that holds the id of an object (#)
+		public string IDField = "ID";											// field that holds the id of an object
 		public string NameField = "Name";										// field that holds the name of an object
 
 		private Hashtable Services = new Hashtable();							// services provided to this parser
@@ -123,11 +123,11 @@ namespace AlraNix.XAML {
 
 		// xml tag
 		public class Tag {
-			public string Class = "";												// Class="?" (#)
-			public string ID = "";													// ID="?" (#)
-			public string LiteralID = null;											// the tag object itself (#)
+			public string Class = "";												// Class="?"
+			public string ID = "";													// ID="?"
+			public string LiteralID = null;											// the tag object itself
 			public Hashtable Properties = new Hashtable();							// properties of the class instance
-			public bool IsClose = false;											// <someclass /> (#)
+			public bool IsClose = false;											// <someclass />
 			public Hashtable ChildTags = new Hashtable();							// list of child tags
 			public Tag Parent;														// the parent tag
 			public string Key = null;												// _Key="?"
@@ -181,17 +181,11 @@ namespace AlraNix.XAML {
 		// GetFields - gets both fields and properties as an array
 		private ICollection GetFields(Type tp) {
 			ArrayList all = new ArrayList();
-			FieldInfo f;
-			foreach (FieldInfo fi in tp.GetFields()) {
-				f = fi;
-				all.Add(new FieldOrPropertyInfo(f));
-			}
+			foreach (FieldInfo fi in tp.GetFields())
+				all.Add(new FieldOrPropertyInfo(fi));
 
-			PropertyInfo p;
-			foreach (PropertyInfo pi in tp.GetProperties()) {
-				p = pi;
-				all.Add(new FieldOrPropertyInfo(p));
-			}
+			foreach (PropertyInfo pi in tp.GetProperties())
+				all.Add(new FieldOrPropertyInfo(pi));
 
 			return (FieldOrPropertyInfo[])all.ToArray(typeof(FieldOrPropertyInfo));
 		}
@@ -258,30 +252,23 @@ namespace AlraNix.XAML {
 			if (val is string) {
 				val = RemoveQuotes(val.ToString());
 
-				string o;
-				o = val.ToString();
-
 				if (tp == typeof(Color)) {
 					if (val.ToString().StartsWith("#")) {
 						uint argb = System.Convert.ToUInt32(val.ToString().Substring(1), 16);
 						val = Color.FromArgb((int)argb);
 					} else {
-						string c1c = val.ToString();
-						if (c1c.IndexOf("=") > -1) {
+						string colorName = val.ToString();
+						if (colorName.IndexOf("=") > -1) {
 							val = (Color)GetConverterFromCache(typeof(Color)).ConvertFromString(val.ToString());
 						} else {
-							if (c1c.EndsWith("]")) {
-								c1c = c1c.Split('[')[1];
-								c1c = c1c.Substring(0, c1c.Length - 1); ;
+							if (colorName.EndsWith("]")) {
+								colorName = colorName.Split('[')[1];
+								colorName = colorName.Substring(0, colorName.Length - 1);
 							}
-							if (c1c.IndexOf(",") > -1) {
-								Color cr = (Color)GetConverterFromCache(typeof(Color)).ConvertFromString(c1c); ;
-								val = cr;
-								return val;
+							if (colorName.IndexOf(",") > -1) {
+								return (Color)GetConverterFromCache(typeof(Color)).ConvertFromString(colorName);
 							}
-							Color c = Color.FromName(c1c);
-							val = c;
-							return val;
+							return Color.FromName(colorName);
 						}
 					}
 				} else if (tp == typeof(Rectangle)) {
@@ -289,8 +276,7 @@ namespace AlraNix.XAML {
 					if (!rc.StartsWith("{")) throw new InvalidCastException("Rectangle data not in correct format");
 					rc = rc.Substring(1, rc.Length - 2);
 					Hashtable ht = new Hashtable();
-					foreach (string rp in rc.Split(',')) {
-						string p = rp;
+					foreach (string p in rc.Split(',')) {
 						ht.Add(p.Split('=')[0], int.Parse(p.Split('=')[1]));
 					}
 					return new Rectangle((int)ht["X"], (int)ht["Y"], (int)ht["Width"], (int)ht["Height"]);
@@ -430,7 +416,7 @@ namespace AlraNix.XAML {
 			}
 		}
 
-		// UpperInit - Converts text like THIS_IS_IT to This_Is_It (#)
+		// UpperInit - Converts text like THIS_IS_IT to This_Is_It
 		private string UpperInit(string str) {
 			UpperInit(ref str);
 			return str;
@@ -443,16 +429,13 @@ namespace AlraNix.XAML {
 
 			// If it has an underscore in it, must convert each segment
 			if (str.IndexOf("_") > 0) {
-				string[] splt = str.Split('_');
-				ArrayList strl = new ArrayList();
-				foreach (string ff in splt) {
-					string s = ff;
-					if (s.Trim() != "") strl.Add(s.Trim());
+				ArrayList segments = new ArrayList();
+				foreach (string s in str.Split('_')) {
+					if (s.Trim() != "") segments.Add(s.Trim());
 				}
 
 				string finalStr = "";
-				foreach (object o in strl) {
-					string s = (string)o;
+				foreach (string s in segments) {
 					string tok = s;
 					UpperInit(ref tok);
 					finalStr += tok + "_";
@@ -462,21 +445,21 @@ namespace AlraNix.XAML {
 			}
 		}
 
-		// AddPath - used to build/locate a path in the text (#)
+		// AddPath - used to build/locate a path in the text
 		private string AddPath(string path, Tag tag) {
 			string curr = "";
 
 			// there are three ways to identify an object here
-			string sar;
-			if (tag.Key != null) sar = tag.Key;
-			else if (tag.LiteralID != null && tag.Parent != null && !(tag.Parent.Object is ICollection)) sar = tag.LiteralID;
-			else sar = tag.ID;
+			string name;
+			if (tag.Key != null) name = tag.Key;
+			else if (tag.LiteralID != null && tag.Parent != null && !(tag.Parent.Object is ICollection)) name = tag.LiteralID;
+			else name = tag.ID;
 
-			if (sar.StartsWith("\"")) sar = RemoveQuotes(sar);
-			if (sar == "") sar = SaveHelper.GetObjectName(tag.Object, true, true);
+			if (name.StartsWith("\"")) name = RemoveQuotes(name);
+			if (name == "") name = SaveHelper.GetObjectName(tag.Object, true, true);
 
-			if (path == "" || path == null) curr = sar;
-			else curr = path + "." + sar;
+			if (path == "" || path == null) curr = name;
+			else curr = path + "." + name;
 			return curr;
 		}
 
@@ -512,8 +495,7 @@ namespace AlraNix.XAML {
 					if (fu.AddToArray) {
 						if (fu.Field != null && fu.Field.MemberType.IsArray) {
 							// modify an array with the object
-							object ss = fu.Field.GetValue(fu.Instance);
-							ArrayList all = new ArrayList(ss as ICollection);
+							ArrayList all = new ArrayList(fu.Field.GetValue(fu.Instance) as ICollection);
 							all.Insert(fu.ArrayPosition, item);
 							Array arr = all.ToArray(fu.Field.MemberType.GetElementType());
 							fu.Field.SetValue(fu.Instance, arr);
@@ -574,8 +556,7 @@ namespace AlraNix.XAML {
 
 			// if a surrogate then schedule an object to be deserialized
 			if (val is ISerializationSurrogate) {
-				ISerializationSurrogate ss = (ISerializationSurrogate)val;
-				val = ss.DeserializeOriginalObject();
+				val = ((ISerializationSurrogate)val).DeserializeOriginalObject();
 				ScheduleResolve(fi, tag.Object, val, path, null, false, -1);
 			}
 
@@ -682,7 +663,7 @@ namespace AlraNix.XAML {
 			} while (tagCount > 0);
 		}
 
-		// GetContainingType - return attributes on a field (#)
+		// GetContainingType - return attributes on a field
 		private ContainsTypeAttribute GetContainingType(FieldOrPropertyInfo fi) {
 			object[] objs = fi.GetCustomAttributes(typeof(ContainsTypeAttribute), false);
 			if (objs.Length > 0) return (ContainsTypeAttribute)objs[0];
@@ -739,7 +720,7 @@ namespace AlraNix.XAML {
 			}
 		}
 
-		// Validate - this verifies that the fields are all correct (#)
+		// Validate - this verifies that the fields are all correct
 		private void Validate(object obj, Hashtable fieldsSet, string path) {
 			// may implement IHasMandatory (list of mandatories)
 			if (obj is IHasMandatory) {
@@ -754,7 +735,7 @@ namespace AlraNix.XAML {
 			}
 		}
 
-		// AddToFieldsSet - keeps track of set fields - indexed by uppercase (#)
+		// AddToFieldsSet - keeps track of set fields - indexed by uppercase
 		private void AddToFieldsSet(Hashtable fieldsSet, string key) {
 			fieldsSet.Remove(key.ToUpper());
 			fieldsSet.Add(key.ToUpper(), key.ToUpper());
@@ -763,15 +744,14 @@ namespace AlraNix.XAML {
 		// CheckMandatory - checks for mandatory fields
 		private void CheckMandatory(object tag, Hashtable fieldsSet, string path) {
 			foreach (FieldOrPropertyInfo pi in GetFields(tag.GetType())) {
-				object[] loo = pi.GetCustomAttributes(typeof(MandatoryAttribute), false);
-				if (loo.Length > 0) {
+				if (pi.GetCustomAttributes(typeof(MandatoryAttribute), false).Length > 0) {
 					if (!fieldsSet.Contains(pi.Name.ToUpper())) throw new ApplicationException("Mandatory field missing: " + pi.Name + " at " + path);
 				}
 			}
 		}
 
 		// RegisterCreatedItem - tells the parser that an item has been created so that it can be
-		// resolved later on (#)
+		// resolved later on
 		private void RegisterCreatedItem(string path, object obj) {
 			if (CreatedItems.Contains(path)) {
 				CreatedItems.Remove(path);
@@ -799,7 +779,7 @@ namespace AlraNix.XAML {
 			return ctorInfo;
 		}
 
-		// Parse - creates objects and sets values from tokenized XML file (#)
+		// Parse - creates objects and sets values from tokenized XML file
 		//
 		private Tag GetTag(Tag parentTag, object parent, object parent2, string path, object root) {
 			// start a new tag object to keep track of this tag being parsed
@@ -956,12 +936,12 @@ namespace AlraNix.XAML {
 					if (tag.Class == ReferenceKeyName) {
 						// reference, get ref
 						Tokens.MustBe(new string[] { PathKeyName, "=" });
-						string yurPath = Tokens.GetNextRemoveQuotes();
+						string refPath = Tokens.GetNextRemoveQuotes();
 
 						// try to get a field out of the parent to see if it exists; the collection
 						// being filled is parent, an array member itself is only set at its close tag
 						fi = GetField(parentTag.Parent.Object.GetType(), parentTag.ID);
-						ScheduleResolve(fi, fi.MemberType.IsArray ? parentTag.Parent.Object : parent, yurPath, path, tag.Key, true, ((ICollection)parent).Count);
+						ScheduleResolve(fi, fi.MemberType.IsArray ? parentTag.Parent.Object : parent, refPath, path, tag.Key, true, ((ICollection)parent).Count);
 
 						Tokens.MustBe(CloseTags);
 						return null;
@@ -970,15 +950,13 @@ namespace AlraNix.XAML {
 					if (SaveHelper.IsReallyPrimitive(tag.Class)) {
 						Tokens.MustBe(new string[] { ValueKeyName, "=" });
 						item = Tokens.GetNextRemoveQuotes();
-						Type tck = Type.GetType(SystemPrefix + tag.Class);
 						tag.Object = Convert.ChangeType(item, Type.GetType(SystemPrefix + tag.Class));
 						Tokens.MustBe(CloseTags);
 						return tag;
 					}
 
 					// try to find module of the tag
-					Type tt = null;
-					tt = typesInModulesCache[tag.Class] as Type;
+					Type tt = typesInModulesCache[tag.Class] as Type;
 					if (tt == null) {
 						foreach (Module m in Modules) {
 							if (!(m is ModuleBuilder)) {
@@ -1003,7 +981,7 @@ namespace AlraNix.XAML {
 										typesInModulesCache[tag.Class] = tt;
 										break;
 									}
-								} catch (Exception ex) {
+								} catch (Exception) {
 								}
 							}
 						}
@@ -1012,13 +990,13 @@ namespace AlraNix.XAML {
 					// search other assemblies
 					if (tt == null) {
 						try {
-							foreach (Assembly ass in AppDomain.CurrentDomain.GetAssemblies()) {
-								tt = ass.GetType(tag.Class, false, true);
+							foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies()) {
+								tt = assembly.GetType(tag.Class, false, true);
 								if (tt != null) {
 									break;
 								}
 							}
-						} catch (Exception ex) { }
+						} catch (Exception) { }
 						if (tt == null && expectedType != null) {
 							tt = expectedType;
 						}
@@ -1112,7 +1090,6 @@ namespace AlraNix.XAML {
 
 					// go until the tag count is zero
 					Tag nt = null;
-					int eh = Tokens.Bookmark;
 
 					if (tag.Object is IRawConfig) {
 						// have to find the end tag manually
@@ -1124,10 +1101,8 @@ namespace AlraNix.XAML {
 
 						// build a list of tokens
 						ArrayList blockTokens = new ArrayList();
-						for (int tsz = b1; tsz <= b2; tsz++) {
-							Tokenizer.Token tt = Tokens.Tokens[tsz];
-							blockTokens.Add(tt.Item);
-						}
+						for (int index = b1; index <= b2; index++)
+							blockTokens.Add(Tokens.Tokens[index].Item);
 
 						((IRawConfig)tag.Object).RawConfig(blockTokens);
 						Tokens.MustBe(new string[] { "<", "/" });
@@ -1272,9 +1247,9 @@ namespace AlraNix.XAML {
 		// ConvertFileToBinary - tokenizes a text file and saves it back in binary format
 		public static void ConvertFileToBinary(string filename) {
 			Tokenizer tok = SetUpNewTokenizer();
-			StreamReader sin = new StreamReader(filename);
-			string s = sin.ReadToEnd();
-			sin.Close();
+			StreamReader reader = new StreamReader(filename);
+			string s = reader.ReadToEnd();
+			reader.Close();
 			tok.Read(s);
 			FileStream st = File.Create(filename);
 			tok.Save(st);
@@ -1332,7 +1307,7 @@ namespace AlraNix.XAML {
 			}
 		}
 
-		// Instantiate - with a binary file
+		// Instantiate - with a text file
 		public Tag Instantiate(string filename, Module[] modules, object root, string[] prefixes) {
 			StreamReader fin = null;
 			try {
@@ -1544,8 +1519,7 @@ namespace AlraNix.XAML {
 
 			writer.Flush();
 			FileStream f = (FileStream)writer.BaseStream;
-			IntPtr h = f.Handle;
-			FlushFileBuffers(h);
+			FlushFileBuffers(f.Handle);
 
 			writer.Close();
 
@@ -1564,8 +1538,7 @@ namespace AlraNix.XAML {
 
 		// Save - saves an object model to a stream
 		public static Hashtable Save(object objectGraph, object referencesRoot, string pathRoot, string topLevelTag, string nameSpace, TextWriter writer, Hashtable surrogates, bool optimizeOutput, params object[] ignores) {
-			SaveHelper sv = new SaveHelper();
-			return Save(sv, true, objectGraph, referencesRoot, pathRoot, topLevelTag, nameSpace, writer, surrogates, optimizeOutput, ignores);
+			return Save(new SaveHelper(), true, objectGraph, referencesRoot, pathRoot, topLevelTag, nameSpace, writer, surrogates, optimizeOutput, ignores);
 		}
 
 		// Save - actual function that
