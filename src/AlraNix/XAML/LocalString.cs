@@ -59,7 +59,7 @@ namespace AlraNix.XAML
 		{
 			System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
 			string s = culture.Name.ToUpper();
-			if (s.ToUpper() == "EN-US")
+			if (s == "EN-US")
 				return Default;
 
 			foreach (LangEntry le in this.Entries)

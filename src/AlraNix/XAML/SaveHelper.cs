@@ -92,8 +92,8 @@ namespace AlraNix.XAML
 			{
 				Color color =((Color)val);
 				if (color.IsNamedColor)
-					return ((Color)val).Name;
-				else return "#" + String.Format("{0:x2}",color.ToArgb());;
+					return color.Name;
+				else return "#" + String.Format("{0:x2}",color.ToArgb());
 			}
 			else if (val is Rectangle)
 			{
@@ -260,16 +260,15 @@ namespace AlraNix.XAML
 			// allow surragates
 			if (Surrogates != null && Surrogates.Contains(tp))
 			{
-				Type st = (Type)Surrogates[tp];
 				// A fresh surrogate is created on every encounter; the surrogate type needs a
 				// public parameterless constructor.
-				ISerializationSurrogate surr = Activator.CreateInstance(st) as ISerializationSurrogate;
-				if (surr == null)
+				ISerializationSurrogate surrogate = Activator.CreateInstance((Type)Surrogates[tp]) as ISerializationSurrogate;
+				if (surrogate == null)
 					throw new InvalidCastException("The surrogate object does not support ISerializationSurrogate");
-				surr.InitializeSurrogate(data);
-				proxy = surr.GetOriginalObject();
+				surrogate.InitializeSurrogate(data);
+				proxy = surrogate.GetOriginalObject();
 				exchanged = true;
-				return surr;
+				return surrogate;
 			}
 			exchanged = false;
 			return data;
@@ -304,8 +303,7 @@ namespace AlraNix.XAML
 				Surrogates = oldSurrogates;
 			}
 		
-			bool propertyType;
-			propertyType = (data is ICollection) || (data is IDictionary);
+			bool propertyType = (data is ICollection) || (data is IDictionary);
 			// some classes we want to respect as As-Class properties, even though they are
 			// list, dictionary, etc
 			//
@@ -478,27 +476,26 @@ namespace AlraNix.XAML
 
 						foreach (System.Reflection.PropertyInfo prop in objType.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public))
 						{
-							PropertyInfo prop2 = prop;
-							if (!InstanceShouldSerializeMember(AddToPath(origPathRootName,name), prop2))
+							if (!InstanceShouldSerializeMember(AddToPath(origPathRootName,name), prop))
 								continue;
 							// A virtual property already taken from a more derived type in this
 							// same pass is skipped.
-							if (prop2.GetGetMethod().IsVirtual && props2.Contains(prop2.Name))
+							if (prop.GetGetMethod().IsVirtual && props2.Contains(prop.Name))
 								continue;
-							if (prop2.GetIndexParameters().Length > 0)
+							if (prop.GetIndexParameters().Length > 0)
 							{
 								continue;
 							}
-							object val = prop2.GetValue(data,new object[0]);
-							if (ShouldSerialize(data, ref val, prop2, prop2.PropertyType))
+							object val = prop.GetValue(data,new object[0]);
+							if (ShouldSerialize(data, ref val, prop, prop.PropertyType))
 							{
 								// itemClaim keeps across base types, so a member redeclared in a
 								// derived type wins over the base declaration.
-								if (!itemClaim.Contains(prop2.Name))
+								if (!itemClaim.Contains(prop.Name))
 								{
-									props.Add (prop2.Name, val);
-									props2.Add (prop2.Name, new ChildProperty(prop2.PropertyType, val, true));
-									itemClaim[prop2.Name] = true;
+									props.Add (prop.Name, val);
+									props2.Add (prop.Name, new ChildProperty(prop.PropertyType, val, true));
+									itemClaim[prop.Name] = true;
 								}
 							}
 						}
