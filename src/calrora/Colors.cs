@@ -73,7 +73,6 @@ namespace calrora
 			/// </summary>
 			public static Colors.ColorGroup GetColorGroup()
 			{
-				Colors.ColorGroup colorGroup = null;
 				System.Drawing.Color vSNetBackgroundColor = Colors.ColorUtil.VSNetBackgroundColor;
 				System.Drawing.Color vSNetSelectionColor = Colors.ColorUtil.VSNetSelectionColor;
 				System.Drawing.Color vSNetStripeColor = Colors.ColorUtil.VSNetStripeColor;
@@ -82,8 +81,7 @@ namespace calrora
 				// translucent.
 				highlight = System.Drawing.Color.FromArgb(255, highlight);
 				System.Drawing.Color vSNetPressedColor = Colors.ColorUtil.VSNetPressedColor;
-				colorGroup = new Colors.ColorGroup(vSNetBackgroundColor, vSNetStripeColor, vSNetSelectionColor, highlight, vSNetPressedColor);
-				return colorGroup;
+				return new Colors.ColorGroup(vSNetBackgroundColor, vSNetStripeColor, vSNetSelectionColor, highlight, vSNetPressedColor);
 			}
 		}
 
@@ -104,16 +102,16 @@ namespace calrora
 			public static void HSLToRGB(float h, float s, float l, ref float r, ref float g, ref float b)
 			{
 				h = h / 240f * 360f;
-				s = s / (float)240;
-				l = l / (float)240;
+				s = s / 240f;
+				l = l / 240f;
 				r = r / 255f;
 				g = g / 255f;
 				b = b / 255f;
 				float m1;
 				float m2;
-				if (l <= (float)0.5)
+				if (l <= 0.5f)
 				{
-					m2 = l * ((float)1 + s);
+					m2 = l * (1f + s);
 				}
 				else
 				{
@@ -121,9 +119,9 @@ namespace calrora
 				}
 				m1 = 2f * l - m2;
 				// With zero saturation every channel equals the lightness, which gives a grey.
-				if (s == (float)0)
+				if (s == 0f)
 				{
-					g = (b = (r = l));
+					r = g = b = l;
 				}
 				else
 				{
@@ -131,9 +129,9 @@ namespace calrora
 					g = Colors.ColorUtil.getRGBValue(m1, m2, h);
 					b = Colors.ColorUtil.getRGBValue(m1, m2, h - 120f);
 				}
-				r *= (float)255;
-				g *= (float)255;
-				b *= (float)255;
+				r *= 255f;
+				g *= 255f;
+				b *= 255f;
 			}
 
 
@@ -149,16 +147,16 @@ namespace calrora
 				}
 				else
 				{
-					if (hue < (float)0)
+					if (hue < 0f)
 					{
 						hue += 360f;
 					}
 				}
-				if ((double)hue < 60.0)
+				if (hue < 60f)
 				{
 					return n1 + ((n2 - n1) * hue / 60f);
 				}
-				if (hue < (float)180)
+				if (hue < 180f)
 				{
 					return n2;
 				}
@@ -176,22 +174,22 @@ namespace calrora
 			/// </summary>
 			public static void RGBToHSL(int r, int g, int b, ref float h, ref float s, ref float l)
 			{
-				float red = (float)r / 255f;
-				float green = (float)g / 255f;
-				float blue = (float)b / 255f;
+				float red = r / 255f;
+				float green = g / 255f;
+				float blue = b / 255f;
 				float max = System.Math.Max(red, System.Math.Max(green, blue));
 				float min = System.Math.Min(red, System.Math.Min(green, blue));
-				l = (max + min) / (float)2;
+				l = (max + min) / 2f;
 				if (max == min)
 				{
-					s = (float)0;
+					s = 0f;
 					// This grey hue is still rescaled below, which gives 160 on the 0–240 scale.
-					h = (float)240;
+					h = 240f;
 				}
 				else
 				{
 					float delta = max - min;
-					if ((double)l < 0.5)
+					if (l < 0.5f)
 					{
 						s = delta / (max + min);
 					}
@@ -217,16 +215,16 @@ namespace calrora
 							}
 						}
 					}
-					h *= (float)60;
+					h *= 60f;
 					// The red-max branch gives a negative hue when blue exceeds green, so it is
 					// moved into 0–360.
-					if (h < (float)0)
+					if (h < 0f)
 					{
 						h += 360f;
 					}
 				}
-				l *= (float)240;
-				s *= (float)240;
+				l *= 240f;
+				s *= 240f;
 				h = h / 360f * 240f;
 			}
 
@@ -295,19 +293,19 @@ namespace calrora
 			{
 				System.Drawing.Color color = System.Drawing.Color.FromArgb(255, front);
 				System.Drawing.Color color2 = System.Drawing.Color.FromArgb(255, back);
-				float frontRed = (float)color.R;
-				float frontGreen = (float)color.G;
-				float frontBlue = (float)color.B;
-				float backRed = (float)color2.R;
-				float backGreen = (float)color2.G;
-				float backBlue = (float)color2.B;
-				float value = frontRed * (float)alpha / 255f + backRed * ((float)(255 - alpha) / 255f);
+				float frontRed = color.R;
+				float frontGreen = color.G;
+				float frontBlue = color.B;
+				float backRed = color2.R;
+				float backGreen = color2.G;
+				float backBlue = color2.B;
+				float value = frontRed * alpha / 255f + backRed * ((255 - alpha) / 255f);
 				byte r = (byte)value;
-				float value2 = frontGreen * (float)alpha / 255f + backGreen * ((float)(255 - alpha) / 255f);
+				float value2 = frontGreen * alpha / 255f + backGreen * ((255 - alpha) / 255f);
 				byte g = (byte)value2;
-				float value3 = frontBlue * (float)alpha / 255f + backBlue * ((float)(255 - alpha) / 255f);
+				float value3 = frontBlue * alpha / 255f + backBlue * ((255 - alpha) / 255f);
 				byte b = (byte)value3;
-				return System.Drawing.Color.FromArgb(255, (int)r, (int)g, (int)b);
+				return System.Drawing.Color.FromArgb(255, r, g, b);
 			}
 
 			/// <summary>
@@ -316,7 +314,7 @@ namespace calrora
 			/// </summary>
 			public static uint GetCOLORREF(System.Drawing.Color color)
 			{
-				return Colors.ColorUtil.RGB((int)color.R, (int)color.G, (int)color.B);
+				return Colors.ColorUtil.RGB(color.R, color.G, color.B);
 			}
 
 			public static byte GetRValue(uint color)
@@ -339,7 +337,7 @@ namespace calrora
 			{
 				// Each byte cast keeps only the low 8 bits, so an out-of-range int cannot spill
 				// into the next channel. Example: RGB(1, 2, 3) = 0x030201.
-				return (uint)((int)((byte)r) | (int)((byte)g) << 8 | (int)((byte)b) << 16);
+				return (uint)((byte)r | (byte)g << 8 | (byte)b << 16);
 			}
 		}
 	}
