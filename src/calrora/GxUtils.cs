@@ -27,46 +27,34 @@ namespace calrora
         {
             get
             {
-                Color c =
-                    Colors.ColorUtil.CalculateColor(Color.White, ThemeBackColor,
+                return Colors.ColorUtil.CalculateColor(Color.White, ThemeBackColor,
                     100);
-
-                return c;
             }
         }
         public Color ThemeBackColorLightLight
         {
             get
             {
-                Color c =
-                    Colors.ColorUtil.CalculateColor(Color.White, ThemeBackColor,
+                return Colors.ColorUtil.CalculateColor(Color.White, ThemeBackColor,
                     180);
-
-                return c;
             }
         }
         public Color ThemeBackColorDark
         {
             get
             {
-                Color c =
-                    Colors.ColorUtil.CalculateColor(Color.Black,
+                return Colors.ColorUtil.CalculateColor(Color.Black,
                     ThemeBackColor,
                     20);
-
-                return c;
             }
         }
         public Color ThemeBackColorDarkDark
         {
             get
             {
-                Color c =
-                    Colors.ColorUtil.CalculateColor(Color.Black,
+                return Colors.ColorUtil.CalculateColor(Color.Black,
                     ThemeBackColor,
                     50);
-
-                return c;
             }
         }
         /// <summary>
@@ -375,7 +363,7 @@ namespace calrora
             }
 
             LinearGradientBrush brush = new LinearGradientBrush(
-                clip, col1, col2, horizVert ? (float)0 : (float)90, false);
+                clip, col1, col2, horizVert ? 0f : 90f, false);
             return brush;
         }
 

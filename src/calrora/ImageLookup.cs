@@ -249,16 +249,11 @@ return  GetImageListForSize(largeSmall ? SystemInformation.IconSize.Width : GxUt
 			Bitmap jpg=new Bitmap(size, size);
 			Graphics gx=Graphics.FromImage(jpg);
 
-			string g="";
-			string i="";
-
-			g=GetGroup(image);
-			i=GetItem(image);
+			string g=GetGroup(image);
+			string i=GetItem(image);
 	
 			ImageReference iref=FindImage(g,i, largeSmall);
-			SolidBrush bkBrush=new SolidBrush(backColor);
 			gx.Clear(backColor);
-			bkBrush.Dispose();
 			// If no reference is found, no file is written.
 			if (iref!=null)
 			{
@@ -352,12 +347,12 @@ return  GetImageListForSize(largeSmall ? SystemInformation.IconSize.Width : GxUt
 			
 			GroupEntry ge=(GroupEntry)GroupLookup[group];
 			
-			int o= size;
+			int cellSize= size;
 			// A request at the system large-icon width reads 32-pixel cells from the source image
 			// and scales them to the requested size. Any other size reads cells of exactly that
 			// size.
 			if (size == SystemInformation.IconSize.Width) 
-				o=32;
+				cellSize=32;
 			
 			// An unknown group falls back to "Standard" at the small-icon width and to "View
 			// Icons" at every other size.
@@ -378,7 +373,7 @@ return  GetImageListForSize(largeSmall ? SystemInformation.IconSize.Width : GxUt
 
 			if (ie==null) throw new ApplicationException("Image not found: "+ group+":"+item);
 			
-			int cols=image.Width / o;
+			int cols=image.Width / cellSize;
 
 			// The cell position comes from the index. For example, with 5 columns, index 7 is at
 			// column 2, row 1.
@@ -389,14 +384,14 @@ return  GetImageListForSize(largeSmall ? SystemInformation.IconSize.Width : GxUt
 			if (attr==null)
 				gx.DrawImage(image,
 					new Rectangle(destX, destY, size, size),
-					x * o, y * o,
-					o, o,
+					x * cellSize, y * cellSize,
+					cellSize, cellSize,
 					GraphicsUnit.Pixel);
 			else	
 					gx.DrawImage(image,
 					new Rectangle(destX, destY, size, size),
-					x * o, y * o,
-					o, o,
+					x * cellSize, y * cellSize,
+					cellSize, cellSize,
 					GraphicsUnit.Pixel, 
 					attr);
 		}

@@ -163,7 +163,7 @@ namespace calrora {
 			Graphics gx = this.CreateGraphics();
 			// Measures the message height in layout mode so the control can be placed just below
 			// the text.
-			int textWidth = DrawTextBox(gx, true);
+			int textHeight = DrawTextBox(gx, true);
 
 			if (currentCtl != null) currentCtl.Hide();
 
@@ -189,7 +189,7 @@ namespace calrora {
 				
 				// Example: textBox.Top 58 plus a 40 px message plus a 16 px gap places the control
 				// at y 114.
-				int top = textBox.Top + textWidth + 16;
+				int top = textBox.Top + textHeight + 16;
                 if (page.FillHeight)
                 {
                     // A filling page stretches down to 16 px above the button panel.
@@ -424,7 +424,6 @@ namespace calrora {
 			// 29.25 px per unit.
 			double per = (double) source.Height / fraction;
 			int i = 0;
-			int lasty = sy;
 			Rect last = null;
 
 			while (i < rectSteps.Length)
@@ -437,7 +436,6 @@ namespace calrora {
 				sy = rect.Y + (int) (step * per);
 				// Once the last pair has been read, its band is extended to source.Height.
 				if (i==rectSteps.Length) sy = source.Height;
-				lasty = sy;
 				last = rect;
 			}
 			if (last != null)
@@ -486,7 +484,7 @@ namespace calrora {
 				imgatt.Dispose();
 				bmp.Dispose();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 		}
@@ -528,7 +526,7 @@ namespace calrora {
 				gp.Dispose();
 				brush.Dispose();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 		}
@@ -546,7 +544,7 @@ namespace calrora {
 				Rectangle r2 = Rectangle.Empty;
 				Rectangle r3 = Rectangle.Empty;
 
-				int arrowSize = 12;
+				int fraction = 12;
 
 				Rect a1 = new Rect(r1);
 				Rect a2 = new Rect(r2);
@@ -554,7 +552,7 @@ namespace calrora {
 
 				// Bands of 2, 9 and 1 twelfths of the height; for example, at height 351 they are
 				// 58, 263 and 30 px.
-				SplitRectangles(rect, arrowSize, a1, 2, a2, 9, a3, 1);
+				SplitRectangles(rect, fraction, a1, 2, a2, 9, a3, 1);
 
 				r1 = a1.GetRectangle();
 				r2 = a2.GetRectangle();
@@ -573,15 +571,11 @@ namespace calrora {
 				gx.FillRectangle(brush2, r2);
 				gx.FillRectangle(brush3, r3);
 
-				Rectangle bkGround = rect;
-				bkGround.Offset(rect.Height/2, rect.Height/2);
-				bkGround.Inflate(r1.Height*2, r1.Height*2);
-
                 brush1.Dispose();
 				brush2.Dispose();
 				brush3.Dispose();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 		}
