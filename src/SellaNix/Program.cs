@@ -46,7 +46,7 @@ namespace SellaNix
                 output.Flush();
                 total += read;
                 if (prams != null)
-                    prams.pd.SetProgress((int)((double)total / (double)size * 100d), title);
+                    prams.pd.SetProgress((int)((double)total / size * 100d), title);
             }
         }
 
@@ -219,7 +219,7 @@ namespace SellaNix
             WizardCtl wizard = new WizardCtl();
             wizard.ValidatePage += wiz_ValidatePage;
             Log("Initializing wizard");
-            wizard.Init("Setup Wizard", (ImageLookup)null, "Standard:New");
+            wizard.Init("Setup Wizard", null, "Standard:New");
             Log("Adding pages");
 
             wizard.AddPage("Welcome", "Welcome to " + appName + " Setup",
@@ -411,7 +411,7 @@ namespace SellaNix
                     {
                         Log("File: #" + index.ToString());
                         Log("Setting progress");
-                        prams.pd.SetProgress((int)((double)index / (double)prams.numFiles * 100d), "Copying application files...");
+                        prams.pd.SetProgress((int)((double)index / prams.numFiles * 100d), "Copying application files...");
                         Log("Reading header");
                         string header = prams.reader.ReadString();
                         if (header != "FILE")

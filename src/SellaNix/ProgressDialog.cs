@@ -9,7 +9,7 @@ namespace SellaNix
     {
         private ProgressBar pb;
         private Label statusLabel;
-        private Button CancelButton;
+        private Button cancelButton;
         public bool Cancelled = false;
         private IContainer components = null;
 
@@ -51,7 +51,7 @@ namespace SellaNix
         {
             this.pb = new ProgressBar();
             this.statusLabel = new Label();
-            this.CancelButton = new Button();
+            this.cancelButton = new Button();
             this.SuspendLayout();
             // 
             // pb
@@ -76,14 +76,14 @@ namespace SellaNix
             // 
             // CancelButton
             // 
-            this.CancelButton.Location = new Point(344, 72);
-            this.CancelButton.Name = "CancelButton";
-            this.CancelButton.Size = new Size(104, 32);
-            this.CancelButton.TabIndex = 2;
-            this.CancelButton.Text = "Cancel";
-            this.CancelButton.UseVisualStyleBackColor = true;
-            this.CancelButton.UseWaitCursor = true;
-            this.CancelButton.Click += new EventHandler(this.CancelButton_Click);
+            this.cancelButton.Location = new Point(344, 72);
+            this.cancelButton.Name = "CancelButton";
+            this.cancelButton.Size = new Size(104, 32);
+            this.cancelButton.TabIndex = 2;
+            this.cancelButton.Text = "Cancel";
+            this.cancelButton.UseVisualStyleBackColor = true;
+            this.cancelButton.UseWaitCursor = true;
+            this.cancelButton.Click += new EventHandler(this.CancelButton_Click);
             // 
             // ProgressDialog
             // 
@@ -91,7 +91,7 @@ namespace SellaNix
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(463, 111);
             this.ControlBox = false;
-            this.Controls.Add(this.CancelButton);
+            this.Controls.Add(this.cancelButton);
             this.Controls.Add(this.statusLabel);
             this.Controls.Add(this.pb);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
